@@ -19,6 +19,8 @@ namespace ZenmeVio.Database.DB
         protected String ConnectionStr = "";
         //服务器IP
         protected string SERVER_IP;
+        //服务器端口
+        protected int SERVER_PORT;
         //数据库用户
         protected string USER_ID;
         //数据库用户密码
@@ -31,6 +33,7 @@ namespace ZenmeVio.Database.DB
         public AbstractConnPool(string ip, int port, string dbName, string userID, string userPassword, int poolSize)
         {
             SERVER_IP=ip;
+            SERVER_PORT = port;
             DATABASE = dbName;
             USER_ID = userID;
             USER_PWD = userPassword;

@@ -11,7 +11,7 @@ namespace ZenmeVio.Database.DB
     {
         public ConnPoolMySql(string ip, int port, string dbname, string userID, string userPassword, int poolSize) : base(ip, port, dbname, userID, userPassword, poolSize)
         {
-            this.ConnectionStr = "server=" + SERVER_IP + ";uid=" + USER_ID + ";pwd=" + USER_PWD + ";database=" + DATABASE + ";Charset=utf8";
+            this.ConnectionStr = "server=" + SERVER_IP + ";port=" + SERVER_PORT + ";uid=" + USER_ID + ";pwd=" + USER_PWD + ";database=" + DATABASE + ";Charset=utf8";
         }
 
         /// <summary>
@@ -46,6 +46,7 @@ namespace ZenmeVio.Database.DB
                         }
                         catch(Exception)
                         {
+                            throw;
                         }
                     }
                 }

@@ -9,7 +9,7 @@ namespace ZenmeVio.Database.DB
     {
         public ConnPoolOracle(string ip, int port, string dbname, string userID, string userPassword, int poolSize) : base(ip, port, dbname, userID, userPassword, poolSize)
         {
-            ConnectionStr = "User ID=" + USER_ID + ";Password=" + USER_PWD + ";Data Source=(DESCRIPTION = (ADDRESS_LIST= (ADDRESS = (PROTOCOL = TCP)(HOST = " + SERVER_IP + ")(PORT = 1521))) (CONNECT_DATA = (SERVICE_NAME = " + DATABASE + ")))";
+            ConnectionStr = "User ID=" + USER_ID + ";Password=" + USER_PWD + ";Data Source=(DESCRIPTION = (ADDRESS_LIST= (ADDRESS = (PROTOCOL = TCP)(HOST = " + SERVER_IP + ")(PORT = " + SERVER_PORT + "))) (CONNECT_DATA = (SERVICE_NAME = " + DATABASE + ")))";
         }
 
         /// <summary>
@@ -44,6 +44,7 @@ namespace ZenmeVio.Database.DB
                         }
                         catch(Exception)
                         {
+                            throw;
                         }
                     }
                 }

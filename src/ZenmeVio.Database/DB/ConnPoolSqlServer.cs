@@ -9,7 +9,7 @@ namespace ZenmeVio.Database.DB
     {
         public ConnPoolSqlServer(string ip, int port, string dbname, string userID, string userPassword, int poolSize) : base(ip, port, dbname, userID, userPassword, poolSize)
         {
-            ConnectionStr = "server=" + SERVER_IP + ";uid=" + USER_ID + ";pwd=" + USER_PWD + ";database=" + DATABASE + ";";
+            ConnectionStr = "server=" + SERVER_IP + "," + SERVER_PORT + ";uid=" + USER_ID + ";pwd=" + USER_PWD + ";database=" + DATABASE + ";";
         }
 
         /// <summary>
@@ -44,6 +44,7 @@ namespace ZenmeVio.Database.DB
                         }
                         catch(Exception)
                         {
+                            throw;
                         }
                     }
                 }
