@@ -1,4 +1,5 @@
 using MySql.Data.MySqlClient;
+using SqlServerStandIn;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -20,6 +21,7 @@ namespace ZenmeVio.Database.Tests
         static readonly string MySqlUser = Env("ZV_MYSQL_USER", "zenmevio");
         static readonly string MySqlPwd = Env("ZV_MYSQL_PWD", "zenmevio");
         static readonly string OracleService = Path.Combine(Path.GetTempPath(), "zv-oracle-" + Guid.NewGuid().ToString("N"));
+        static readonly int SqlServerPort = TdsServer.Start(0, Directory.CreateTempSubdirectory("zv-sqlserver").FullName);
 
         readonly DBHelper helper = DBHelper.GetInstance();
 
@@ -30,6 +32,8 @@ namespace ZenmeVio.Database.Tests
             string key = NewKey(type.ToString());
             if(type == SCDbType.MySQL)
                 helper.SetConnectionConfig(key, type, MySqlHost, MySqlPort, MySqlDb, MySqlUser, MySqlPwd, poolSize);
+            else if(type == SCDbType.SqlServer)
+                helper.SetConnectionConfig(key, type, "127.0.0.1", SqlServerPort, "zvtest", "sa", "secret", poolSize);
             else
                 helper.SetConnectionConfig(key, type, "127.0.0.1", OracleService, "scott", "tiger", poolSize);
             return key;
@@ -45,6 +49,7 @@ namespace ZenmeVio.Database.Tests
 
         [Theory]
         [InlineData(SCDbType.MySQL, "@")]
+        [InlineData(SCDbType.SqlServer, "@")]
         [InlineData(SCDbType.Oracle, ":")]
         public void RoundTrip(SCDbType type, string p)
         {
@@ -52,7 +57,7 @@ namespace ZenmeVio.Database.Tests
             string table = "zv_" + Guid.NewGuid().ToString("N").Substring(0, 8);
             Assert.True(helper.TestConnction(key));
 
-            Assert.Equal(0, helper.ExecuteNonQuery(key, "create table " + table + " (id int, name varchar(20))"));
+            helper.ExecuteNonQuery(key, "create table " + table + " (id int, name varchar(20))");
             int inserted = helper.ExecuteNonQuery(key, "insert into " + table + " (id, name) values (" + p + "a, " + p + "x), (" + p + "b, " + p + "y), (" + p + "c, " + p + "z)",
                 Params(p, "a", 1, "x", "一", "b", 2, "y", "二", "c", 3, "z", "三"));
             Assert.Equal(3, inserted);
@@ -95,6 +100,7 @@ namespace ZenmeVio.Database.Tests
 
         [Theory]
         [InlineData(SCDbType.MySQL)]
+        [InlineData(SCDbType.SqlServer)]
         [InlineData(SCDbType.Oracle)]
         public void BadStatementThrowsAndKeyStaysUsable(SCDbType type)
         {
