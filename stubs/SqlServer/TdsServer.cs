@@ -156,7 +156,7 @@ namespace SqlServerStandIn
             BinaryReader r = new BinaryReader(new MemoryStream(m));
             //跳过 ALL_HEADERS
             r.BaseStream.Position = r.ReadUInt32();
-            SqliteCommand cmd = db.CreateCommand();
+            using SqliteCommand cmd = db.CreateCommand();
             try
             {
                 if(!rpc)
