@@ -107,7 +107,7 @@ namespace ZenmeVio.Database.Tests
             string key = Register(type, 1);
             Assert.Equal("执行异常", Assert.Throws<SCException>(() => helper.ExecuteQuery(key, "select * from no_such_table")).Message);
             Assert.Equal("执行异常", Assert.Throws<SCException>(() => helper.ExecuteNonQuery(key, "delete from no_such_table", Params("@", "id", 1))).Message);
-            Assert.Equal(1, Convert.ToInt32(helper.ExecuteQuery(key, "select 1").Tables[0].Rows[0][0]));
+            Assert.Equal(1, Convert.ToInt32(helper.ExecuteQuery(key, type == SCDbType.Oracle ? "select 1 from dual" : "select 1").Tables[0].Rows[0][0]));
         }
 
         [Fact]
@@ -138,6 +138,11 @@ namespace ZenmeVio.Database.Tests
             long second = id();
             Assert.NotEqual(first, second);
             Assert.Equal(second, id());
+
+            // Oracle 替身是 SQLite：临时表只在建它的连接里可见，池子复用了连接才查得到
+            string oracle = Register(SCDbType.Oracle, 1);
+            helper.ExecuteNonQuery(oracle, "create temp table zv_session (id int)");
+            Assert.Empty(helper.ExecuteQuery(oracle, "select id from zv_session").Tables[0].Rows);
         }
     }
 }

@@ -103,7 +103,7 @@ namespace ZenmeVio.Database.DB
             bool flag = true;
             if(conn != null)
             {
-                String aSql = "select 1";
+                String aSql = "select 1 from dual";
                 OracleCommand aCommand = new OracleCommand(aSql, conn);
                 try
                 {
@@ -127,7 +127,7 @@ namespace ZenmeVio.Database.DB
             bool flag = true;
             if(conn != null)
             {
-                String aSql = "select 1";
+                String aSql = "select 1 from dual";
                 OracleCommand aCommand = new OracleCommand(aSql, conn);
                 try
                 {
