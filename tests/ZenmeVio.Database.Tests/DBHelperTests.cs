@@ -1,4 +1,3 @@
-using MySql.Data.MySqlClient;
 using SqlServerStandIn;
 using System;
 using System.Collections.Generic;
@@ -111,18 +110,22 @@ namespace ZenmeVio.Database.Tests
         }
 
         [Fact]
-        public void UnreachableMySqlThrowsInsteadOfLooping()
+        public void UnreachableServerFailsInsteadOfLooping()
         {
             // 密码错误
             string badPwd = NewKey("mysql-pwd");
             helper.SetConnectionConfig(badPwd, SCDbType.MySQL, MySqlHost, MySqlPort, MySqlDb, MySqlUser, MySqlPwd + "-wrong");
             Assert.Equal("执行异常", Assert.Throws<SCException>(() => helper.ExecuteQuery(badPwd, "select 1")).Message);
-            Assert.Throws<MySqlException>(() => helper.TestConnction(badPwd));
+            Assert.False(helper.TestConnction(badPwd));
 
             // 端口上没有服务器：端口必须真的用上
             string badPort = NewKey("mysql-port");
             helper.SetConnectionConfig(badPort, SCDbType.MySQL, MySqlHost, 1, MySqlDb, MySqlUser, MySqlPwd);
             Assert.Throws<SCException>(() => helper.ExecuteNonQuery(badPort, "select 1"));
+
+            string sqlServerPort = NewKey("sqlserver-port");
+            helper.SetConnectionConfig(sqlServerPort, SCDbType.SqlServer, "127.0.0.1", 1, "zvtest", "sa", "secret");
+            Assert.False(helper.TestConnction(sqlServerPort));
         }
 
         [Fact]

@@ -125,7 +125,15 @@ namespace ZenmeVio.Database.DB
         /// <returns></returns>
         public override bool isUserful()
         {
-            MySqlConnection conn = getConnection();
+            MySqlConnection conn = null;
+            try
+            {
+                conn = getConnection();
+            }
+            catch
+            {
+                return false;
+            }
             bool flag = true;
             if(conn != null)
             {

@@ -123,7 +123,15 @@ namespace ZenmeVio.Database.DB
         /// <returns></returns>
         public override bool isUserful()
         {
-            OracleConnection conn = getConnection();
+            OracleConnection conn = null;
+            try
+            {
+                conn = getConnection();
+            }
+            catch
+            {
+                return false;
+            }
             bool flag = true;
             if(conn != null)
             {

@@ -123,7 +123,15 @@ namespace ZenmeVio.Database.DB
         /// <returns></returns>
         public override bool isUserful()
         {
-            SqlConnection conn = getConnection();
+            SqlConnection conn = null;
+            try
+            {
+                conn = getConnection();
+            }
+            catch
+            {
+                return false;
+            }
             bool flag = true;
             if(conn != null)
             {
