@@ -29,6 +29,7 @@ namespace ZenmeVio.Database.DB
                     //检测连接是否可用
                     if(!isUserful(conn))
                     {
+                        conn.Dispose();
                         useCount--;
                         conn = this.getConnection();
                     }
