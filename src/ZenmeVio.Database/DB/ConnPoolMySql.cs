@@ -43,7 +43,7 @@ namespace ZenmeVio.Database.DB
                     {
                         try
                         {
-                            conn = CreateConnection(conn);
+                            conn = CreateConnection();
                         }
                         catch(Exception)
                         {
@@ -60,7 +60,7 @@ namespace ZenmeVio.Database.DB
                     }
                     else
                     {
-                        conn = CreateConnection(conn);
+                        conn = CreateConnection();
                     }
                 }
                 return conn;
@@ -71,13 +71,12 @@ namespace ZenmeVio.Database.DB
         /// 创建数据连接
         /// </summary>
         /// <returns></returns>
-        private MySqlConnection CreateConnection(MySqlConnection tmp)
+        private MySqlConnection CreateConnection()
         {
             MySqlConnection conn = new MySqlConnection(this.ConnectionStr);
             conn.Open();
             useCount++;
-            tmp = conn;
-            return tmp;
+            return conn;
         }
 
         /// <summary>

@@ -41,7 +41,7 @@ namespace ZenmeVio.Database.DB
                     {
                         try
                         {
-                            conn = CreateConnection(conn);
+                            conn = CreateConnection();
                         }
                         catch(Exception)
                         {
@@ -58,7 +58,7 @@ namespace ZenmeVio.Database.DB
                     }
                     else
                     {
-                        conn = CreateConnection(conn);
+                        conn = CreateConnection();
                     }
                 }
                 return conn;
@@ -69,13 +69,12 @@ namespace ZenmeVio.Database.DB
         /// 创建数据连接
         /// </summary>
         /// <returns></returns>
-        private SqlConnection CreateConnection(SqlConnection tmp)
+        private SqlConnection CreateConnection()
         {
             SqlConnection conn = new SqlConnection(ConnectionStr);
             conn.Open();
             useCount++;
-            tmp = conn;
-            return tmp;
+            return conn;
         }
 
         /// <summary>
